@@ -2,6 +2,7 @@ using System;
 using System.Threading;
 using Evritra.Modern.ImController.PluginUtilities;
 using Evritra.Modern.CoreTypes.Events.SystemEvent;
+using Evritra.Modern.CoreTypes.Events.WindowMessage;
 using Evritra.Modern.Contracts.PaperDisplay;
 using Evritra.Modern.Utilities.Services.Logging;
 
@@ -68,11 +69,21 @@ namespace GarveLio
                 SystemEventConstants.Get.SystemEventMonitorName,
                 SystemEventConstants.Get.UserLoginTriggerName,
                 _requestResponder.OnSystemStart);
+
+            _commandMapper.RegisterEventHandler(
+                WindowMessageConstants.Get.WindowMessageMonitorName,
+                WindowMessageConstants.Get.SessionChangeTriggerName,
+                _requestResponder.OnSessionChange);
+
+            _commandMapper.RegisterEventHandler(
+                WindowMessageConstants.Get.WindowMessageMonitorName,
+                WindowMessageConstants.Get.PowerBroadcastTriggerName,
+                _requestResponder.OnSleepResumeChange);
         }
 
         /// <summary>
-        /// Event dispatch is by monitor and trigger name, so only the user-login trigger reaches
-        /// OnSystemStart.
+        /// Event dispatch is by monitor and trigger name: user login reaches OnSystemStart, session
+        /// change OnSessionChange, and power broadcast OnSleepResumeChange.
         /// </summary>
         public string HandleEvent(string eventReaction)
         {
