@@ -439,6 +439,8 @@ namespace GarveLio
             // is not marked complete.
             if (!cancellationToken.IsCancellationRequested)
             {
+                EventWaitHandle Location_Event = null;
+                CancellationTokenSource timerCancellationTokenSource = null;
                 try
                 {
                     PaperDisplaySettingsRequest preq = Serializer.Deserialize<PaperDisplaySettingsRequest>(request.Command.Parameter);
@@ -457,7 +459,7 @@ namespace GarveLio
                         // OpenExisting throws when the named event does not exist yet. The failure
                         // is handled by the catch block, which returns an empty completed
                         // response.
-                        EventWaitHandle Location_Event = EventWaitHandle.OpenExisting(EVENT_NOTIFY_TO_UI);
+                        Location_Event = EventWaitHandle.OpenExisting(EVENT_NOTIFY_TO_UI);
 
                         if (Location_Event == null)
                         {
@@ -466,14 +468,14 @@ namespace GarveLio
                         // The timer token fires after the parsed duration, so it becomes the third
                         // wait handle and marks the normal end. For example, "00:05:00" gives a
                         // five-minute stream.
-                        CancellationTokenSource timerCancellationTokenSource = new CancellationTokenSource(duration);
+                        timerCancellationTokenSource = new CancellationTokenSource(duration);
                         WaitHandle[] waitHandles = new WaitHandle[3] { cancellationToken.WaitHandle, Location_Event, timerCancellationTokenSource.Token.WaitHandle };
                         while (true)
                         {
                             // WaitAny returns the index of the signalled handle: 0 when the broker
                             // cancels, 1 when the status event fires, 2 when the duration timer
                             // expires. It returns 0x102 (WaitHandle.WaitTimeout, 258) after 60000
-                            // ms with nothing signalled.
+                            // ms with nothing signalled, and the loop then waits again.
                             int waitResult = WaitHandle.WaitAny(waitHandles, 60000);
                             // A broker cancellation is turned into an exception so the catch block
                             // below returns a completed task with empty data.
@@ -496,7 +498,7 @@ namespace GarveLio
                                     throw new Exception();
                                 }
                             }
-                            else if (waitResult == 0x2 || waitResult == 0x102)
+                            else if (waitResult == 0x2)
                             {
                                 break;
                             }
@@ -528,6 +530,11 @@ namespace GarveLio
                     };
                     task.IsComplete = true;
                     task.PercentageComplete = 100;
+                }
+                finally
+                {
+                    Location_Event?.Dispose();
+                    timerCancellationTokenSource?.Dispose();
                 }
             }
             return Task.FromResult(task);

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -148,6 +149,11 @@ namespace GarveLio.Tests
             Assert.Contains(intermediate, update => update.StartsWith("False") && update.Contains("ManualMode=2 "));
             Assert.True(final.IsComplete);
             Assert.Contains("ManualMode=2 NoError True", Describe(Data<PaperDisplaySettingsResponse>(final).SettingList));
+
+            // A stream longer than a minute with no change lasts its whole duration.
+            Stopwatch watch = Stopwatch.StartNew();
+            Assert.True(Request("GetPaperDisplaySettingsOnSystemChange", Settings("IntermediateDuration=00:01:05"), response => true).IsComplete);
+            Assert.True(watch.Elapsed >= TimeSpan.FromSeconds(64));
         }
 
         [Fact]
