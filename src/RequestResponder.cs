@@ -76,10 +76,10 @@ namespace GarveLio
                         // Enum.Parse throws on a value that is not an OnOffEnum name. That throw
                         // is not caught here and ends the whole request. Any parsed value other
                         // than OnCT means off.
-                        bool b = ((OnOffEnum)Enum.Parse(typeof(OnOffEnum), setting.value) == OnOffEnum.OnCT) ? true : false;
+                        bool autoMode = ((OnOffEnum)Enum.Parse(typeof(OnOffEnum), setting.value) == OnOffEnum.OnCT) ? true : false;
 
                         Logger.Log(Logger.LogSeverity.Information, "AutoMode change request. Set to " + setting.value);
-                        if (control.SetAutoMode(b) == false)
+                        if (control.SetAutoMode(autoMode) == false)
                         {
                             Logger.Log(Logger.LogSeverity.Error, "AutoMode change FAIL.");
                             result = ErrorType.Failed;
@@ -90,10 +90,10 @@ namespace GarveLio
                     {
                         // Convert.ToInt32 throws on non-numeric text and returns 0 for null. A
                         // throw stops processing of the remaining settings.
-                        int i = Convert.ToInt32(setting.value);
+                        int manualMode = Convert.ToInt32(setting.value);
 
                         Logger.Log(Logger.LogSeverity.Information, "ManualMode change request. Set to " + setting.value);
-                        if (control.SetManualMode(i) == false)
+                        if (control.SetManualMode(manualMode) == false)
                         {
                             Logger.Log(Logger.LogSeverity.Error, "ManualMode change FAIL.");
                             result = ErrorType.Failed;
@@ -104,8 +104,8 @@ namespace GarveLio
                     {
                         Logger.Log(Logger.LogSeverity.Information, "AutoPreferred change request. Set to " + setting.value);
 
-                        bool b = ((OnOffEnum)Enum.Parse(typeof(OnOffEnum), setting.value) == OnOffEnum.OnCT) ? true : false;
-                        if (control.SetAutoPreferredStatus(b) == false)
+                        bool autoPreferred = ((OnOffEnum)Enum.Parse(typeof(OnOffEnum), setting.value) == OnOffEnum.OnCT) ? true : false;
+                        if (control.SetAutoPreferredStatus(autoPreferred) == false)
                         {
                             Logger.Log(Logger.LogSeverity.Error, "AutoPreferred change FAIL.");
                             result = ErrorType.Failed;
@@ -439,7 +439,7 @@ namespace GarveLio
             // is not marked complete.
             if (!cancellationToken.IsCancellationRequested)
             {
-                EventWaitHandle Location_Event = null;
+                EventWaitHandle statusChangedEvent = null;
                 CancellationTokenSource timerCancellationTokenSource = null;
                 try
                 {
@@ -459,9 +459,9 @@ namespace GarveLio
                         // OpenExisting throws when the named event does not exist yet. The failure
                         // is handled by the catch block, which returns an empty completed
                         // response.
-                        Location_Event = EventWaitHandle.OpenExisting(EVENT_NOTIFY_TO_UI);
+                        statusChangedEvent = EventWaitHandle.OpenExisting(EVENT_NOTIFY_TO_UI);
 
-                        if (Location_Event == null)
+                        if (statusChangedEvent == null)
                         {
                             throw new Exception();
                         }
@@ -469,7 +469,7 @@ namespace GarveLio
                         // wait handle and marks the normal end. For example, "00:05:00" gives a
                         // five-minute stream.
                         timerCancellationTokenSource = new CancellationTokenSource(duration);
-                        WaitHandle[] waitHandles = new WaitHandle[3] { cancellationToken.WaitHandle, Location_Event, timerCancellationTokenSource.Token.WaitHandle };
+                        WaitHandle[] waitHandles = new WaitHandle[3] { cancellationToken.WaitHandle, statusChangedEvent, timerCancellationTokenSource.Token.WaitHandle };
                         while (true)
                         {
                             // WaitAny returns the index of the signalled handle: 0 when the broker
@@ -533,7 +533,7 @@ namespace GarveLio
                 }
                 finally
                 {
-                    Location_Event?.Dispose();
+                    statusChangedEvent?.Dispose();
                     timerCancellationTokenSource?.Dispose();
                 }
             }
@@ -546,8 +546,8 @@ namespace GarveLio
         /// </summary>
         private void StartMonitorAfterLocationTask()
         {
-            PaperDisplayControl task = new PaperDisplayControl();
-            task.StartPaperDisplayMonitor();
+            PaperDisplayControl control = new PaperDisplayControl();
+            control.StartPaperDisplayMonitor();
         }
 
         /// <summary>
