@@ -76,7 +76,7 @@ namespace GarveLio
                         // Enum.Parse throws on a value that is not an OnOffEnum name. That throw
                         // is not caught here and ends the whole request. Any parsed value other
                         // than OnCT means off.
-                        bool autoMode = ((OnOffEnum)Enum.Parse(typeof(OnOffEnum), setting.value) == OnOffEnum.OnCT) ? true : false;
+                        bool autoMode = (OnOffEnum)Enum.Parse(typeof(OnOffEnum), setting.value) == OnOffEnum.OnCT;
 
                         Logger.Log(Logger.LogSeverity.Information, "AutoMode change request. Set to " + setting.value);
                         if (control.SetAutoMode(autoMode) == false)
@@ -104,7 +104,7 @@ namespace GarveLio
                     {
                         Logger.Log(Logger.LogSeverity.Information, "AutoPreferred change request. Set to " + setting.value);
 
-                        bool autoPreferred = ((OnOffEnum)Enum.Parse(typeof(OnOffEnum), setting.value) == OnOffEnum.OnCT) ? true : false;
+                        bool autoPreferred = (OnOffEnum)Enum.Parse(typeof(OnOffEnum), setting.value) == OnOffEnum.OnCT;
                         if (control.SetAutoPreferredStatus(autoPreferred) == false)
                         {
                             Logger.Log(Logger.LogSeverity.Error, "AutoPreferred change FAIL.");
@@ -479,11 +479,11 @@ namespace GarveLio
                             int waitResult = WaitHandle.WaitAny(waitHandles, 60000);
                             // A broker cancellation is turned into an exception so the catch block
                             // below returns a completed task with empty data.
-                            if (waitResult == 0x0)
+                            if (waitResult == 0)
                             {
                                 throw new Exception();
                             }
-                            else if (waitResult == 0x1)
+                            else if (waitResult == 1)
                             {
                                 // Each status change sends a fresh snapshot as an intermediate
                                 // response with IsComplete false and 0 percent. The same task
@@ -498,7 +498,7 @@ namespace GarveLio
                                     throw new Exception();
                                 }
                             }
-                            else if (waitResult == 0x2)
+                            else if (waitResult == 2)
                             {
                                 break;
                             }
